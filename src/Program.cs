@@ -1,74 +1,96 @@
 using System;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
-using System.Security.Principal;
+using System.Threading;
 using System.Windows.Forms;
 
-// Avvio automatico all'accesso dell'utente tramite un'attivita' pianificata di Windows.
-internal static class Startup {
-    const int TASK_CREATE_OR_UPDATE = 6;
-    const int TASK_LOGON_INTERACTIVE_TOKEN = 3;
-    const int TASK_RUNLEVEL_HIGHEST = 1;
-    const int TASK_TRIGGER_LOGON = 9;
-    const int TASK_ACTION_EXEC = 0;
-    const int TASK_INSTANCES_IGNORE_NEW = 2;
-    const int ERR_FILE_NOT_FOUND = -2147024894;
-    const int ERR_PATH_NOT_FOUND = -2147024893;
-
-    static string UserId { get { return WindowsIdentity.GetCurrent().User.Value; } }
-    static string Name { get { return "GalleTro-clock-sync-" + UserId; } }
-
-    static object Service() {
-        dynamic service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"));
-        service.Connect();
-        return service;
-    }
-
-    public static bool Enabled() {
-        dynamic service = Service();
-        dynamic folder = service.GetFolder("\\");
-        try {
-            dynamic task = folder.GetTask(Name);
-            return (bool)task.Enabled;
-        } catch (Exception ex) {
-            if (ex.HResult == ERR_FILE_NOT_FOUND || ex.HResult == ERR_PATH_NOT_FOUND) return false;
-            throw;
-        }
-    }
-
-    public static void Set(bool enabled) {
-        dynamic service = Service();
-        dynamic folder = service.GetFolder("\\");
-        if (!enabled) {
-            try {
-                folder.DeleteTask(Name, 0);
-            } catch (Exception ex) {
-                if (ex.HResult != ERR_FILE_NOT_FOUND && ex.HResult != ERR_PATH_NOT_FOUND) throw;
+static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        if (args.Length > 0 && (args[0] == "--remove-startup" || args[0] == "--refresh-startup"))
+        {
+            try
+            {
+                if (Startup.Enabled())
+                {
+                    if (!Clock.Admin)
+                    {
+                        Process p = Process.Start(new ProcessStartInfo(Application.ExecutablePath, args[0]) { UseShellExecute = true, Verb = "runas" });
+                        p.WaitForExit();
+                        Environment.ExitCode = p.ExitCode;
+                    }
+                    else Startup.Set(args[0] == "--refresh-startup");
+                }
             }
-        } else {
-            dynamic task = service.NewTask(0);
-            task.RegistrationInfo.Description = "GALLETRO Clock Sync: avvio nel tray all'accesso dell'utente.";
-            task.Principal.UserId = UserId;
-            task.Principal.LogonType = TASK_LOGON_INTERACTIVE_TOKEN;
-            task.Principal.RunLevel = TASK_RUNLEVEL_HIGHEST;
+            catch (Exception caught)
+            {
+                Console.Error.WriteLine(caught.Message);
+                Environment.ExitCode = 1;
+            }
+            return;
+        }
 
-            // parte all'accesso dell'utente, con 20 secondi di ritardo
-            dynamic trigger = task.Triggers.Create(TASK_TRIGGER_LOGON);
-            trigger.UserId = UserId;
-            trigger.Delay = "PT20S";
+        if (args.Length > 0 && args[0] == "--probe")
+        {
+            try
+            {
+                var s = Ntp.Query(args.Length > 1 ? args[1] : "time.cloudflare.com");
+                Console.WriteLine("Offset={0:F2} ms Delay={1:F2} ms", s.Offset, s.Delay);
+            }
+            catch (Exception caught)
+            {
+                Console.Error.WriteLine(caught.Message);
+                Environment.ExitCode = 1;
+            }
+            return;
+        }
 
-            dynamic action = task.Actions.Create(TASK_ACTION_EXEC);
-            action.Path = Application.ExecutablePath;
-            action.Arguments = "--tray";
-            action.WorkingDirectory = Path.GetDirectoryName(Application.ExecutablePath);
-
-            task.Settings.Enabled = true;
-            task.Settings.StartWhenAvailable = true;
-            task.Settings.DisallowStartIfOnBatteries = false;
-            task.Settings.StopIfGoingOnBatteries = false;
-            task.Settings.ExecutionTimeLimit = "PT0S";
-            task.Settings.MultipleInstances = TASK_INSTANCES_IGNORE_NEW;
-
-            folder.RegisterTaskDefinition(Name, task, TASK_CREATE_OR_UPDATE, UserId, null, TASK_LOGON_INTERACTIVE_TOKEN, null);
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        if (args.Length > 1 && args[0] == "--preview")
+            using (var f = new MainForm(null, true))
+            {
+                f.Show();
+                Application.DoEvents();
+                using (var bitmap = new Bitmap(f.Width, f.Height))
+                {
+                    f.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                    bitmap.Save(args[1]);
+                }
+            }
+        else if (args.Length > 1 && args[0] == "--preview-popup")
+            using (var f = new ClockPopup(() => { }))
+            {
+                f.RefreshTime(new Preferences());
+                f.Show();
+                Application.DoEvents();
+                using (var bitmap = new Bitmap(f.Width, f.Height))
+                {
+                    f.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                    bitmap.Save(args[1]);
+                }
+            }
+        else
+        {
+            Directory.CreateDirectory(Preferences.Folder);
+            FileStream instance = null;
+            for (int attempt = 0; attempt < 30 && instance == null; attempt++)
+            {
+                try { instance = new FileStream(Path.Combine(Preferences.Folder, "instance.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+                catch (IOException) { Thread.Sleep(100); }
+            }
+            if (instance == null)
+            {
+                if (Array.IndexOf(args, "--tray") < 0)
+                    MessageBox.Show("PRITENOR CLUB Clock Sync è già aperto. Usa l'icona monitor nell'area di notifica.", "PRITENOR CLUB Clock Sync");
+                return;
+            }
+            using (instance)
+            using (var mutex = new Mutex(false, @"Local\PritenorClubClockSync"))
+                Application.Run(new MainForm(args, false));
         }
     }
 }
