@@ -35,8 +35,7 @@ internal class ClockPopup : Form
         ClientSize = new Size(430, 245);
         Font = new Font("Segoe UI", 10F);
         BackColor = Color.FromArgb(245, 247, 250);
-        Label title = new Label { Text = "PRITENOR CLUB Clock Sync", AutoSize = true, Location = new Point(16, 12) };
-        Controls.Add(title);
+        Controls.Add(new Label { Text = "PRITENOR CLUB Clock Sync", AutoSize = true, Location = new Point(16, 12) });
         clock = new Label(); clock.SetBounds(16, 40, 398, 56); clock.Font = new Font("Consolas", 16F, FontStyle.Bold); Controls.Add(clock);
         detail = new Label(); detail.SetBounds(16, 104, 398, 88); Controls.Add(detail);
         Button b = new Button { Text = "Apri impostazioni" }; b.SetBounds(16, 202, 170, 30); b.Click += (s, e) => { Hide(); open(); }; Controls.Add(b);
